@@ -1,0 +1,8 @@
+using System;
+
+class Logger
+{
+    public static void ProcessThreadException(Exception x)
+    {
+    }
+}

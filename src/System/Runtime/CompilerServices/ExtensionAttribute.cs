@@ -1,0 +1,8 @@
+using System;
+
+namespace System.Runtime.CompilerServices
+{
+    internal class ExtensionAttribute : Attribute
+    {
+    }
+}
