@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Runtime.InteropServices;
+using System.Runtime.Serialization.Formatters.Binary;
 
 internal abstract class BaseSerializer
 {
@@ -102,6 +103,37 @@ internal class NullSerializer : BaseSerializer
     public override Type TargetType { get { return typeof(void); } }
     public override void Serialize(BinaryWriter writer, object value) { }
     public override object Deserialize(BinaryReader reader) { return null; }
+}
+
+internal class SerializableSerializer : BaseSerializer
+{
+    public override Type TargetType { get { return typeof(object); } }
+    public override void Serialize(BinaryWriter writer, object value) { new BinaryFormatter().Serialize(writer.BaseStream, value); }
+    public override object Deserialize(BinaryReader reader) { return new BinaryFormatter().Deserialize(reader.BaseStream); }
+}
+
+internal class StringSerializer : BaseSerializer
+{
+    public override Type TargetType { get { return typeof(string); } }
+    public override void Serialize(BinaryWriter writer, object value) { writer.Write((string)value); }
+    public override object Deserialize(BinaryReader reader) { return reader.ReadString(); }
+}
+
+internal class BytesSerializer : BaseSerializer
+{
+    public override Type TargetType { get { return typeof(byte[]); } }
+
+    public override void Serialize(BinaryWriter writer, object value)
+    {
+        byte[] bytes = (byte[])value;
+        writer.Write(bytes.Length);
+        writer.Write(bytes);
+    }
+
+    public override object Deserialize(BinaryReader reader)
+    {
+        return reader.ReadBytes(reader.ReadInt32());
+    }
 }
 
 internal class BooleanSerializer : BaseSerializer
