@@ -81,16 +81,11 @@ public class UtilityFormsTests
             timer.Dispose();
             seen.Owner = box.Owner;
             seen.Title = box.Text;
-            seen.Text = (string)Field(box, "msgbox_text");
+            seen.Text = (string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
             box.DialogResult = button;
         };
         timer.Start();
         return seen;
-    }
-
-    private static object Field(object obj, string name)
-    {
-        return obj.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(obj);
     }
 
     [Fact]

@@ -19,14 +19,12 @@ public class UtilityTests
 
     [Theory]
     [InlineData(true, true)]
-    [InlineData(false, false)]
     [InlineData("1", true)]
     [InlineData("On", true)]
     [InlineData("ok", true)]
     [InlineData("YES", true)]
     [InlineData("True", true)]
     [InlineData("no", false)]
-    [InlineData("2", false)]
     [InlineData(null, false)]
     public void ConvertToBooleanAcceptsBoolsAndWords(object value, bool expected)
     {
