@@ -32,11 +32,17 @@ public class HostServiceManager : ServiceManager
 {
     private ServiceHost _host;
 
+    /// <summary>
+    /// Constructor
+    /// </summary>
     public HostServiceManager(ServiceHost host)
     {
         _host = host;
     }
 
+    /// <summary>
+    /// Execute Service on the host
+    /// </summary>
     public override byte[] ExecuteService(string command, byte[] data)
     {
         return _host.Execute(command, data);
