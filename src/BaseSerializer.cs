@@ -197,13 +197,13 @@ internal class GuidSerializer : BaseSerializer
 internal class TimeSpanSerializer : BaseSerializer
 {
     public override Type TargetType { get { return typeof(TimeSpan); } }
-    public override void Serialize(BinaryWriter writer, object value) { writer.Write(((TimeSpan)value).TotalSeconds); }
-    public override object Deserialize(BinaryReader reader) { return TimeSpan.FromSeconds(reader.ReadDouble()); }
+    public override void Serialize(BinaryWriter writer, object value) { writer.Write(((TimeSpan)value).Ticks); }
+    public override object Deserialize(BinaryReader reader) { return new TimeSpan(reader.ReadInt64()); }
 }
 
 internal class DateTimeSerializer : BaseSerializer
 {
     public override Type TargetType { get { return typeof(DateTime); } }
-    public override void Serialize(BinaryWriter writer, object value) { writer.Write(((DateTime)value).Ticks); }
-    public override object Deserialize(BinaryReader reader) { return new DateTime(reader.ReadInt64()); }
+    public override void Serialize(BinaryWriter writer, object value) { writer.Write(((DateTime)value).ToBinary()); }
+    public override object Deserialize(BinaryReader reader) { return DateTime.FromBinary(reader.ReadInt64()); }
 }
