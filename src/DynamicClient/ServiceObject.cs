@@ -201,6 +201,10 @@ namespace DynamicClient
             public object GetResult()
             {
                 if (!_complete) AsyncWaitHandle.WaitOne();
+                lock (this)
+                {
+                    if (_mre != null) _mre.Close();
+                }
                 if (_err != null) throw new Exception(_err.Message, _err);
                 return _result;
             }
