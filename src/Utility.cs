@@ -165,7 +165,8 @@ static class Utility
     public static byte[] Encrypt(byte[] bsdat, string strkey)
     {
         MemoryStream ms = new MemoryStream();
-        using (var enc = CreateTDES(strkey).CreateEncryptor())
+        using (var des = CreateTDES(strkey))
+        using (var enc = des.CreateEncryptor())
         using (CryptoStream cs = new CryptoStream(ms, enc, CryptoStreamMode.Write))
         {
             cs.Write(bsdat, 0, bsdat.Length);
@@ -181,7 +182,8 @@ static class Utility
         byte[] buf = new byte[srcdat.Length * 2];
         int cnt;
 
-        using (var enc = CreateTDES(strkey).CreateDecryptor())
+        using (var des = CreateTDES(strkey))
+        using (var enc = des.CreateDecryptor())
         using (CryptoStream cs = new CryptoStream(new MemoryStream(srcdat), enc, CryptoStreamMode.Read))
         {
             cnt = cs.Read(buf, 0, buf.Length);
@@ -196,7 +198,8 @@ static class Utility
         byte[] buf = new byte[srcdat.Length * 2];
         int cnt;
 
-        using (var enc = CreateTDES(strkey).CreateDecryptor())
+        using (var des = CreateTDES(strkey))
+        using (var enc = des.CreateDecryptor())
         using (CryptoStream cs = new CryptoStream(new MemoryStream(srcdat), enc, CryptoStreamMode.Read))
         {
             cnt = cs.Read(buf, 0, buf.Length);
@@ -251,8 +254,10 @@ static class Utility
     /// </summary>
     public static byte[] SHA1(string data)
     {
-        SHA1CryptoServiceProvider x = new SHA1CryptoServiceProvider();
-        return x.ComputeHash(Encoding.UTF8.GetBytes(data));
+        using (SHA1CryptoServiceProvider x = new SHA1CryptoServiceProvider())
+        {
+            return x.ComputeHash(Encoding.UTF8.GetBytes(data));
+        }
     }
 
     /// <summary>
@@ -273,8 +278,10 @@ static class Utility
     /// </summary>
     public static byte[] RSAEncrypt(byte[] data, string rsakey)
     {
-        RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
-        rsa.FromXmlString(rsakey);
-        return rsa.Encrypt(data, false);
+        using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
+        {
+            rsa.FromXmlString(rsakey);
+            return rsa.Encrypt(data, false);
+        }
     }
 }
