@@ -40,7 +40,7 @@ namespace DynamicClient
             if (_clientdata != null && _clientdata.Count > 0) req.RequestData = _clientdata;
             IDictionary<string, object> r = (IDictionary<string, object>)SerializeHelper.Deserialize(_mgr.ExecuteService("InvokeServiceMember", SerializeHelper.Serialize(req)));
 
-            object xdat, resv;
+            object xdat;
             r.TryGetValue("ResponseData", out xdat);
             IDictionary<string, object> svrdat = xdat as IDictionary<string, object>;
             if (svrdat != null && svrdat.Count > 0)
