@@ -107,7 +107,7 @@ static class Utility
     }
 
     /// <summary>
-    /// Shows Yield State
+    /// Set Time out for run handler
     /// </summary>
     public static void SetTimeout(int ms, EventHandler handler)
     {
@@ -134,20 +134,20 @@ static class Utility
     }
 
     /// <summary>
-    /// Show_Exception
+    /// Show Exception
     /// </summary>
     public static void ShowException(Control ctrl, Exception error)
     {
         ShowException(ctrl, error, "Error");
     }
     /// <summary>
-    /// Show_Exception
+    /// Show Exception
     /// </summary>
     public static void ShowException(Control ctrl, Exception error, string title)
     {
         String errmsg = error.ToString();
-        DynamicClient.ServiceException sex = error as DynamicClient.ServiceException;
-        if (sex != null && sex.TypeName == "System.ApplicationException") errmsg = sex.Message;
+        DynamicClient.ServiceException svcex = error as DynamicClient.ServiceException;
+        if (svcex != null && svcex.TypeName == "System.ApplicationException") errmsg = svcex.Message;
         MessageBox.Show(ctrl, errmsg, title, MessageBoxButtons.OK, MessageBoxIcon.Error);
     }
 
